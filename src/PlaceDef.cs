@@ -1,0 +1,15 @@
+/*
+ * Holds a zone location with its place category and interior flag.
+ */
+using System.Reflection.Emit;
+using HarmonyLib;
+
+namespace ResourcePins
+{
+    internal sealed class PlaceDef
+    {
+        public ZoneSystem.ZoneLocation Location;
+        public string Category;
+        public bool Interior;
+    }
+}
