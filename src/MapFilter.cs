@@ -209,6 +209,18 @@ namespace ResourcePins
                 : System.Text.RegularExpressions.Regex.Replace(biome, "(?<=[a-z])(?=[A-Z])", " ");
         }
 
+        // The filter key on the large map: each press selects the next entry of the panel's list,
+        // with Shift the one before, as a click on it would.
+        internal static void Tick()
+        {
+            var registry = Tracker.Registry;
+            if (registry == null || Minimap.instance == null || Minimap.instance.m_mode != Minimap.MapMode.Large
+                || !Plugin.FilterKey.Value.IsDown()) return;
+            var back = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
+            var options = PinFilter.Options(registry.Pins, ItemBiomes(registry), FilterPanel.Collapsed);
+            Select(PinFilter.Next(_current, options, back));
+        }
+
         internal static void Select(string filter)
         {
             var registry = Tracker.Registry;
