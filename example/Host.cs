@@ -60,7 +60,7 @@ public sealed class Host
         {
             case "hill": _terrain.AddHill(F(a[0]), F(a[1]), F(a[2]), F(a[3])); break;
             case "biome": _terrain.AddBiome(Enum.Parse<Heightmap.Biome>(a[0], true), F(a[1]), F(a[2]), F(a[3])); break;
-            case "join": Join(a[0], a[1]); break;
+            case "join": Join(a[0], a.Length > 1 ? a[1] : null); break;
             case "spawn": Spawn(a[0], F(a[1]), F(a[2]), a.Length > 3 ? F(a[3]) : (float?)null); Frames.Next(); break;
             case "walk": Walk(F(a[0]), F(a[1])); break;
             case "wait": Frames.Run(F(a[0])); break;
@@ -98,7 +98,15 @@ public sealed class Host
         game.AddComponent<ZNetScene>().m_prefabs.AddRange(Content.Prefabs);
         game.AddComponent<ObjectDB>().m_items.AddRange(Content.Items);
         game.AddComponent<ZoneSystem>().m_locations.AddRange(Content.Locations);
-        game.AddComponent<Game>().SetPlayerProfile(new PlayerProfile(character));
+        game.AddComponent<Game>();
+        if (ZNet.instance.IsDedicated())
+        {
+            // A dedicated server has no character, player or map.
+            Console.WriteLine($"[Server] {ZNet.World.m_name} is running.");
+            Frames.Next();
+            return;
+        }
+        Game.instance.SetPlayerProfile(new PlayerProfile(character ?? throw new ArgumentException("join WORLD CHARACTER")));
         game.AddComponent<MessageHud>();
         _player = Keep(new GameObject("Player")).AddComponent<Player>();
         _player.transform.position = Ground(0f, 0f);

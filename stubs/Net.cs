@@ -3,14 +3,18 @@
  * game time and saves the world's objects to worlds/NAME.db; ZDOMan holds the objects (ZDOs, typed
  * values by hash) and finds them by zone; ZNetScene keeps the prefabs and an instance for each
  * object; ZRoutedRpc hands packages to the handlers registered for them, on the main thread in the
- * frame loop.
+ * frame loop. A dedicated server listens on a port of 127.0.0.1 and players connect to it; the
+ * server routes each call to its target (0: everyone) and tells a joining player the world and time.
  */
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using UnityEngine;
 
 /// <summary>A world: its name and the uid kept in worlds/NAME.fwl.</summary>
@@ -36,11 +40,15 @@ public class ZNet : MonoBehaviour
     /// <summary>The world being played, chosen before ZNet wakes.</summary>
     public static World World { get; set; }
     static bool s_dedicated;
+    static int s_listenPort, s_connectPort;
     const int DbVersion = 1;
     double m_netTime = 3600.0;
+    TcpListener m_listener;
+    internal readonly List<ZPeer> m_peers = new();
 
-    /// <summary>The host chooses before ZNet wakes whether this process is a dedicated server.</summary>
-    public static void SetDedicated(bool dedicated) => s_dedicated = dedicated;
+    /// <summary>The host chooses before ZNet wakes: a dedicated server listening on a port, or a player connecting to one.</summary>
+    public static void SetDedicated(bool dedicated, int port = 0) { s_dedicated = dedicated; s_listenPort = port; }
+    public static void SetConnect(int port) => s_connectPort = port;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
@@ -48,16 +56,72 @@ public class ZNet : MonoBehaviour
         instance = this;
         new ZRoutedRpc();
         new ZDOMan();
-        if (World != null && File.Exists(DbPath)) Load();
+        if (s_connectPort > 0) Connect();
+        else if (World != null && File.Exists(DbPath)) Load();
+        if (s_dedicated && s_listenPort > 0)
+        {
+            m_listener = new TcpListener(IPAddress.Loopback, s_listenPort);
+            m_listener.Start();
+            new Thread(Accept) { IsBackground = true }.Start();
+            Console.WriteLine($"[Server] listening on 127.0.0.1:{s_listenPort}.");
+        }
     }
 
     void OnDestroy()
     {
         if (instance != this) return;
         instance = null;
+        m_listener?.Stop();
+        lock (m_peers) foreach (var peer in m_peers) peer.Close();
         ZRoutedRpc.instance = null;
         ZDOMan.instance = null;
     }
+
+    /// <summary>Each player says its session id; the server answers with its own, the world and the time.</summary>
+    void Accept()
+    {
+        try
+        {
+            while (true)
+            {
+                var peer = new ZPeer(m_listener.AcceptTcpClient());
+                peer.m_uid = peer.m_reader.ReadInt64();
+                lock (peer.m_writer)
+                {
+                    peer.m_writer.Write(ZDOMan.GetSessionID());
+                    peer.m_writer.Write(World.m_name);
+                    peer.m_writer.Write(World.m_uid);
+                    peer.m_writer.Write(m_netTime);
+                }
+                lock (m_peers) m_peers.Add(peer);
+                Console.WriteLine($"[Server] peer {peer.m_uid} connected.");
+                peer.Start(this);
+            }
+        }
+        catch (Exception e) when (e is SocketException or ObjectDisposedException or IOException) { }
+    }
+
+    void Connect()
+    {
+        for (var tries = 0; ; tries++)
+        {
+            try
+            {
+                var peer = new ZPeer(new TcpClient("127.0.0.1", s_connectPort));
+                peer.m_writer.Write(ZDOMan.GetSessionID());
+                peer.m_uid = peer.m_reader.ReadInt64();
+                World = new World { m_name = peer.m_reader.ReadString(), m_uid = peer.m_reader.ReadInt64() };
+                m_netTime = peer.m_reader.ReadDouble();
+                m_peers.Add(peer);
+                peer.Start(this);
+                Console.WriteLine($"[Game] connected to the server on 127.0.0.1:{s_connectPort}.");
+                return;
+            }
+            catch (SocketException) when (tries < 100) { Thread.Sleep(100); }
+        }
+    }
+
+    internal bool IsServer() => m_listener != null;
 
     void Update()
     {
@@ -74,7 +138,8 @@ public class ZNet : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SaveWorld(bool sync)
     {
-        if (World == null) return;
+        // A player on a server keeps no world of its own.
+        if (World == null || s_connectPort > 0) return;
         Directory.CreateDirectory(Path.GetDirectoryName(DbPath));
         using (var w = new BinaryWriter(File.Create(DbPath)))
         {
@@ -291,12 +356,69 @@ public class ZPackage
     public byte[] GetArray() => m_data;
 }
 
-/// <summary>Routed calls: a target of 0 reaches every peer and this one, a peer's id that peer.</summary>
+/// <summary>A connection to another process: frames of sender, target, method and data.</summary>
+sealed class ZPeer
+{
+    public long m_uid;
+    readonly TcpClient m_client;
+    public readonly BinaryReader m_reader;
+    public readonly BinaryWriter m_writer;
+
+    public ZPeer(TcpClient client)
+    {
+        m_client = client;
+        m_reader = new BinaryReader(client.GetStream());
+        m_writer = new BinaryWriter(client.GetStream());
+    }
+
+    public void Start(ZNet net) => new Thread(() => Read(net)) { IsBackground = true }.Start();
+
+    void Read(ZNet net)
+    {
+        try
+        {
+            while (true)
+            {
+                var call = new ZRoutedRpc.Call(m_reader.ReadInt64(), m_reader.ReadInt64(), m_reader.ReadString(), m_reader.ReadBytes(m_reader.ReadInt32()), this);
+                ZRoutedRpc.instance?.m_incoming.Enqueue(call);
+            }
+        }
+        catch (Exception e) when (e is IOException or ObjectDisposedException) { }
+        lock (net.m_peers) net.m_peers.Remove(this);
+        Console.WriteLine($"[Net] peer {m_uid} left.");
+    }
+
+    public void Send(ZRoutedRpc.Call call)
+    {
+        try
+        {
+            lock (m_writer)
+            {
+                m_writer.Write(call.Sender);
+                m_writer.Write(call.Target);
+                m_writer.Write(call.Method);
+                m_writer.Write(call.Data.Length);
+                m_writer.Write(call.Data);
+                m_writer.Flush();
+            }
+        }
+        catch (Exception e) when (e is IOException or ObjectDisposedException) { }
+    }
+
+    public void Close() => m_client.Close();
+}
+
+/// <summary>
+/// Routed calls: a target of 0 reaches every peer and this one, a peer's id that peer. A player
+/// sends everything to the server, which routes it on.
+/// </summary>
 public class ZRoutedRpc
 {
+    internal sealed record Call(long Sender, long Target, string Method, byte[] Data, ZPeer From);
+
     public static ZRoutedRpc instance;
     readonly Dictionary<string, Action<long, ZPackage>> m_functions = new();
-    internal readonly ConcurrentQueue<(long sender, string method, byte[] data)> m_incoming = new();
+    internal readonly ConcurrentQueue<Call> m_incoming = new();
 
     public ZRoutedRpc() { instance = this; }
 
@@ -304,16 +426,28 @@ public class ZRoutedRpc
         => m_functions[name] = (sender, pkg) => f(sender, pkg as T);
 
     public void InvokeRoutedRPC(long target, string method, params object[] parameters)
+        => Route(new Call(ZDOMan.GetSessionID(), target, method, ((ZPackage)parameters[0]).GetArray(), null));
+
+    /// <summary>Hands a call to this process's handlers and to the peers it is meant for.</summary>
+    void Route(Call call)
     {
-        var data = ((ZPackage)parameters[0]).GetArray();
         var self = ZDOMan.GetSessionID();
-        if (target == 0L || target == self) m_incoming.Enqueue((self, method, data));
+        if (call.Target == 0L || call.Target == self) m_incoming.Enqueue(call with { From = null });
+        if (call.Target == self || ZNet.instance == null) return;
+        List<ZPeer> peers;
+        lock (ZNet.instance.m_peers) peers = ZNet.instance.m_peers.ToList();
+        foreach (var peer in peers)
+            if (peer != call.From && (!ZNet.instance.IsServer() || call.Target == 0L || call.Target == peer.m_uid))
+                peer.Send(call);
     }
 
-    /// <summary>Hands the packages received since the last frame to their handlers.</summary>
+    /// <summary>Hands the calls received since the last frame to their handlers; a server routes them on.</summary>
     internal void Dispatch()
     {
         while (m_incoming.TryDequeue(out var call))
-            if (m_functions.TryGetValue(call.method, out var f)) f(call.sender, new ZPackage(call.data));
+        {
+            if (call.From != null && ZNet.instance != null && ZNet.instance.IsServer()) { Route(call); continue; }
+            if (m_functions.TryGetValue(call.Method, out var f)) f(call.Sender, new ZPackage(call.Data));
+        }
     }
 }

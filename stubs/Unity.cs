@@ -411,8 +411,19 @@ namespace UnityEngine
             for (var t = 0f; t < seconds - 1e-4f; t += step) Next(step);
         }
 
+        /// <summary>Set by the host when peers must keep pace: each frame then lasts its step in real time.</summary>
+        public static bool RealTime { get; set; }
+        static readonly System.Diagnostics.Stopwatch Clock = System.Diagnostics.Stopwatch.StartNew();
+        static double _frameEnd;
+
         public static void Next(float step = Step)
         {
+            if (RealTime)
+            {
+                _frameEnd = Math.Max(_frameEnd + step, Clock.Elapsed.TotalSeconds - step);
+                var wait = _frameEnd - Clock.Elapsed.TotalSeconds;
+                if (wait > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(wait));
+            }
             Time.deltaTime = step;
             Time.time += step;
             Time.realtimeSinceStartup += step;

@@ -344,4 +344,19 @@ public class JobTests
         Assert.Contains("Indexed 4 places", output);
         Assert.Contains(",sync,map,,,,Full to 0", File.ReadAllText(log).Substring(before));
     }
+
+    [Fact]
+    public void A_peer_on_another_protocol_is_warned_about_once()
+    {
+        Play.Run("join Protocol A");
+        var package = SyncWire.Write(ZNet.World.m_uid, false, new SyncBatch());
+        package[0] = 2;
+        var output = "";
+        for (var i = 0; i < 2; i++)
+        {
+            ZRoutedRpc.instance.m_incoming.Enqueue(new ZRoutedRpc.Call(42L, 0L, "ResourcePins_Delta", package, null));
+            output += Play.Run("wait 0.1");
+        }
+        Assert.Equal(1, Play.Count(output, "Ignored pins from 42: it sends ResourcePins protocol 2, this version speaks 3."));
+    }
 }
