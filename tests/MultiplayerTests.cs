@@ -26,12 +26,14 @@ public sealed class Session
         Start("S", "", "join W Solo\nspawn piece_cartographytable 0 0\nwalk 0 60\ntable 0 0").WaitForExit();
 
         var port = Port();
-        var server = Start("S", "--server " + port, "join W\nwait 30");
+        // P2 looks at the pins some 5 s after P1 made them and 5 s before P1 picks and mines, and
+        // again some 8 s after the mined node's absence has run out.
+        var server = Start("S", "--server " + port, "join W\nwait 38");
         Thread.Sleep(1000);
         var p1 = Start("1", "--connect " + port, "join W P1\nspawn rock4_copper 10 40\nspawn RaspberryBush -10 40\nspawn rock4_copper 30 20\n"
-            + "wait 3\nwalk 0 40\nwait 2\npick -10 40\nwait 2\nmine 30 20\nwait 15");
+            + "wait 3\nwalk 0 40\nwait 6\npick -10 40\nwait 2\nmine 30 20\nwait 15");
         Thread.Sleep(4000);
-        P2 = Output(Start("2", "--connect " + port, "config Scan.ScanRadius 10\njoin W P2\nwait 4\npins\nwait 16\npins\nexplored 0 40 0"));
+        P2 = Output(Start("2", "--connect " + port, "config Scan.ScanRadius 10\njoin W P2\nwait 4\npins\nwait 24\npins\nexplored 0 40 0"));
         Output(p1);
         Output(server);
 
