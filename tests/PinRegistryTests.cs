@@ -85,7 +85,7 @@ public class PinRegistryTests
     {
         Obs(S("Berry", 0, Oneshot), S("Berry", 2, Oneshot), S("Cloud", 20, Oneshot, picked: true));
         var pin = Assert.Single(reg.Pins);
-        Obs(S("Berry", 0, Oneshot, seen: 50, picked: true));
+        Obs(S("Berry", 0, Oneshot), S("Berry", 0, Oneshot, seen: 50, picked: true));
         Assert.Single(pin.Members);
         Assert.Empty(map.Removed);
         Assert.Equal(50, Assert.Single(reg.Export().Gone).At);
@@ -181,6 +181,7 @@ public class PinRegistryTests
         Assert.Equal(27f, Assert.Single(reg.Pins).Anchor.X);
         Assert.Equal("h20", Assert.Single(map.Removed));
         Assert.Equal((20f, 77L), (reg.Export().Gone[0].Pos.X, reg.Export().Gone[0].At));
+        Assert.Equal(20f, Assert.Single(reg.TakeDelta(N).Gone).Pos.X);
     }
 
     [Fact]
@@ -188,7 +189,7 @@ public class PinRegistryTests
     {
         reg = new PinRegistry(new RegistryData { Version = 3, WorldUid = 1, Pins = {
             new PinRecord { Item = "Iron", Anchor = P(60), Handle = "iron" } } }, 1);
-        Obs(S("Copper", 0, seen: 100), S("Copper", 20, seen: 100));
+        Obs(S("Copper", 0, seen: 80), S("Copper", 0, seen: 100), S("Copper", 0, seen: 60), S("Copper", 20, seen: 100));
         reg.TakeDelta(N);
         var h20 = reg.Pins[2].Handle;
         Remote(new SyncBatch { Gone = {
@@ -212,10 +213,13 @@ public class PinRegistryTests
     [Fact]
     public void ApplyRemote_ReadPickOnlyMovesForward_AndKeepsLocalAbsence()
     {
-        Obs(S("Sap", 0, Regrows, picked: true, readyAt: 2000));
+        Obs(S("Sap", 0, Regrows, picked: true));
         var m = reg.Pins[0].Members[0];
         reg.TakeDelta(N);
         m.Absent = true;
+        Remote(Batch(S("Sap", 0, Regrows)));
+        Assert.True(m.Unknown);
+        Remote(Batch(S("Sap", 0, Regrows, picked: true, readyAt: 2000)));
         Remote(Batch(S("Sap", 0, Regrows, picked: true, readyAt: 1000)));
         Remote(Batch(S("Sap", 0, Regrows, picked: true)));
         Assert.Equal((2000L, false, true), (m.ReadyAt, m.Unknown, m.Absent));
@@ -318,8 +322,9 @@ public class PinRegistryTests
         Assert.True(map.Checked[camp.Handle]);
 
         reg.TakeDelta(N);
-        Remote(new SyncBatch { Chests = { Chest(3, 0, ChestFill.Full), Chest(3, 0, ChestFill.Unknown), Chest(7, 0, ChestFill.Full) } });
+        Remote(new SyncBatch { Chests = { Chest(3, 0, ChestFill.Full), Chest(7, 0, ChestFill.Full), Chest(7, 0, ChestFill.Unknown) } });
         Assert.Equal(new[] { true, true, false }, camp.Chests.Select(c => c.Empty));
+        Chests(Chest(5, 0, ChestFill.Empty)); // same fill again: no change
         Assert.Null(reg.TakeDelta(N));
         Chests(Chest(5, 0, ChestFill.Unknown), Chest(7, 0, ChestFill.Unknown), Chest(3, 2, ChestFill.Full)); // another floor
         Assert.Equal(new[] { 0f, 2f }, camp.Chests.Select(c => c.Pos.Y));

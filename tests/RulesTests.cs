@@ -51,7 +51,7 @@ public class RulesTests
     [InlineData("Wood,Resin,Stone,Stone", "Wood")]
     [InlineData("Feathers,Wood,Wood", "Wood")]
     [InlineData("Feathers,Wood,Resin", null)] // three kinds besides Stone
-    public void Classifier_DestroyDrops_OnlyWithFewKinds(string drops, string item)
+    public void Classifier_DestroyDrops_OnlyWithFewKinds(string drops, string? item)
     {
         Assert.Equal(item, Cls.Classify(new PrefabInfo { Name = "Bush", DestroyDrops = L(drops) })?.Item);
     }
@@ -104,7 +104,7 @@ public class RulesTests
     {
         Assert.Equal("a", PlaceCatalog.Dominant(new[] { ("a", 1f), ("b", 1.5f), ("a", 1f) }));
         Assert.Equal("b", PlaceCatalog.Dominant(new[] { ("b", 1f), ("a", 1f) }));
-        Assert.Equal("b", PlaceCatalog.Dominant(new[] { ("a", -5f), ("a", 0f), (null, 9f), ("b", 0.1f) }));
+        Assert.Equal("a", PlaceCatalog.Dominant(new[] { ("c", 0f), ("a", 2f), ("a", -1.5f), (null, 9f), ("b", 1f) }));
         Assert.Null(PlaceCatalog.Dominant(new (string, float)[0]));
     }
 
@@ -116,7 +116,7 @@ public class RulesTests
     [InlineData("Traders", "Haldor", "Trader", null)]
     [InlineData("LootStands", "x", "LootStands", null)]
     [InlineData("Camps", null, "Camp", null)]
-    public void PlaceCatalog_FallbackAndCreatureName(string category, string creature, string fallback, string name)
+    public void PlaceCatalog_FallbackAndCreatureName(string category, string? creature, string fallback, string? name)
     {
         Assert.Equal((fallback, name), (PlaceCatalog.Fallback(category), PlaceCatalog.CreatureName(category, creature)));
     }
@@ -165,7 +165,8 @@ public class RulesTests
     [InlineData("@places", true, "")]
     [InlineData(null, false, "@places")]
     [InlineData("gone", false, "")]
-    public void PinFilter_Next_StepsAndWraps(string current, bool back, string next)
+    [InlineData("gone", true, "")]
+    public void PinFilter_Next_StepsAndWraps(string? current, bool back, string next)
     {
         Assert.Equal(next, PinFilter.Next(current, new[] { "", "@places", "x" }, back));
     }
@@ -284,6 +285,7 @@ public class RulesTests
         var json = RegistryJson.Write(data);
         Assert.DoesNotContain("Handle", json);
         Assert.DoesNotContain("Absent", json);
+        Assert.DoesNotContain("IsPlace", json);
         var back = RegistryJson.Read(json);
         Assert.Equal((5L, "Tin", new V3(1, 2, 3), 9L), (back.WorldUid, back.Gone[0].Item, back.Gone[0].Pos, back.Gone[0].At));
         Assert.Equal(("Copper", new V3(4, 5, 6)), (back.Ignored[0].Item, back.Ignored[0].Pos));

@@ -85,7 +85,7 @@ public class WireTests
     [InlineData(64, "0+64", "10+3", "0+10 13+51")]
     [InlineData(70, "0+70", "32+32", "0+32 64+6")]
     [InlineData(10, "", "0+10", "")]
-    public void MapRuns_FromBits_WithExclusion(int length, string set, string exclude, string runs)
+    public void MapRuns_FromBits_WithExclusion(int length, string set, string? exclude, string runs)
     {
         BitArray Bits(string s) { var a = new BitArray(length); foreach (int i in MapRuns.Pixels(ParseRuns(s))) a[i] = true; return a; }
         var got = MapRuns.FromBits(Bits(set), exclude == null ? null : Bits(exclude));
@@ -95,7 +95,7 @@ public class WireTests
     [Theory]
     [InlineData("0+1 2+1 4+1", "0+1 2+1", 4, "2/0 1/1 0/1")] // walked first; seen gets what is left
     [InlineData("0+1 200+1", "", 4, "1/0 1/0")]             // gap 199 costs 2 bytes, over the 2 left
-    [InlineData("0+1 200+1", "", 5, "2/0")]
+    [InlineData("100+30 140+1", "", 4, "2/0")]            // gap from the previous run's end
     [InlineData("", "", 4, "0/0")]
     public void MapWire_WriteParts_FillsBudgetWithWholeRuns(string walked, string seen, int budget, string shape)
     {
