@@ -29,7 +29,7 @@ namespace Splatform
 public class Minimap : MonoBehaviour
 {
     public enum MapMode { None, Small, Large }
-    public enum PinType { Icon0 = 0, Icon1 = 1, Icon2 = 2, Icon3 = 3, Death = 4, Bed = 5, Icon4 = 6 }
+    public enum PinType { Icon0 = 0, Icon1 = 1, Icon2 = 2, Icon3 = 3, Icon4 = 6 }
 
     public class PinData
     {
@@ -415,11 +415,9 @@ public class Character : MonoBehaviour
     public bool IsDead() => false;
 }
 
-public class Humanoid : Character { }
-
 public class Ship : MonoBehaviour { }
 
-public class Player : Humanoid
+public class Player : Character
 {
     public static Player m_localPlayer;
 
@@ -584,7 +582,7 @@ public class ZoneSystem : MonoBehaviour
 
 public class Heightmap
 {
-    public enum Biome { None, Meadows, BlackForest, Swamp, Mountain, Plains, Mistlands, AshLands, DeepNorth, Ocean }
+    public enum Biome { Meadows, BlackForest, Swamp, Mountain, Plains, Mistlands, AshLands, DeepNorth, Ocean }
 }
 
 /// <summary>The world's terrain: flat ground with hills (or hollows) and circles of biome.</summary>
@@ -639,7 +637,7 @@ public class Localization
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { TopLeft = 1 }
     public static MessageHud instance;
 
     void Awake() => instance = this;

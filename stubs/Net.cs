@@ -351,7 +351,6 @@ public class ZNetScene : MonoBehaviour
 public class ZPackage
 {
     readonly byte[] m_data;
-    public ZPackage() : this(new byte[0]) { }
     public ZPackage(byte[] data) { m_data = data; }
     public byte[] GetArray() => m_data;
 }

@@ -77,8 +77,6 @@ namespace UnityEngine
                 AddComponent(type);
         }
 
-        public GameObject() : this("GameObject") { }
-
         public Transform transform => (Transform)Components[0];
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -107,7 +105,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() where T : class => Components.OfType<T>().FirstOrDefault();
         public T GetComponentInChildren<T>(bool includeInactive = false) where T : class => transform.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class => transform.GetComponentsInChildren<T>(includeInactive);
     }
 
     public class Component : Object
@@ -263,7 +260,6 @@ namespace UnityEngine
         public static bool operator ==(Vector2 a, Vector2 b) => a.x == b.x && a.y == b.y;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-        public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0f);
         public bool Equals(Vector2 other) => this == other;
         public override bool Equals(object obj) => obj is Vector2 v && this == v;
         public override int GetHashCode() => HashCode.Combine(x, y);
@@ -345,7 +341,7 @@ namespace UnityEngine
         public static int height { get; set; } = 1080;
     }
 
-    public enum TextAnchor { UpperLeft, MiddleLeft, MiddleCenter, MiddleRight }
+    public enum TextAnchor { MiddleRight }
 
     public enum KeyCode
     {
