@@ -102,15 +102,19 @@ public class JobTests
     [Fact]
     public void A_picked_regrowing_resource_gets_the_X_until_it_is_ready()
     {
-        var output = Play.Run(@"join Regrowth A
+        var output = Play.Run(@"config Notices.Regrow true
+            join Regrowth A
             spawn RaspberryBush 0 20
             wait 3
             pick 0 20
             wait 3
             pins
             wait 62
-            pins").Split("> pins");
+            pins
+            config Notices.Regrow false").Split("> pins");
+        Assert.Contains("[TopLeft] Raspberries: picked", output[0]);
         Assert.Contains("\"Raspberries\" (0, 20) X", output[1]);
+        Assert.Contains("[TopLeft] Raspberries: ready", output[1]);
         Assert.Contains("\"Raspberries\" (0, 20) shown", output[2]);
     }
 
@@ -141,6 +145,7 @@ public class JobTests
             Assert.Contains("Icon1 \"" + place, scans[1]);
         Assert.Contains("Burial chambers\" (10, 10) shown", scans[2]);
         Assert.Contains("Burial chambers\" (10, 10) X", scans[3]);
+        Assert.Contains("[TopLeft] Burial chambers: looted", scans[2]);
     }
 
     [Fact]
