@@ -6,13 +6,12 @@ using ResourcePins.Example;
 using UnityEngine;
 
 var root = "run";
-for (var i = 0; i + 1 < args.Length; i++)
-{
-    if (args[i] == "--root") root = args[++i];
-    else if (args[i] == "--server") ZNet.SetDedicated(true, int.Parse(args[++i]));
-    else if (args[i] == "--connect") ZNet.SetConnect(int.Parse(args[++i]));
-    else continue;
-    // With peers, time runs as on the clock so that they keep pace.
-    if (args[i - 1] != "--root") Frames.RealTime = true;
-}
+for (var i = 0; i + 1 < args.Length; i += 2)
+    switch (args[i])
+    {
+        case "--root": root = args[i + 1]; break;
+        // With peers, time runs as on the clock so that they keep pace.
+        case "--server": ZNet.SetDedicated(true, int.Parse(args[i + 1])); Frames.RealTime = true; break;
+        case "--connect": ZNet.SetConnect(int.Parse(args[i + 1])); Frames.RealTime = true; break;
+    }
 new Host(root).RunScript(Console.In);

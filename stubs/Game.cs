@@ -86,10 +86,9 @@ public class Minimap : MonoBehaviour
                 var p = PixelToWorld(x, y);
                 m_heightTexture.SetPixel(x, y, new Color(world != null ? world.GetHeight(p.x, p.z) : 0f, 0f, 0f));
             }
-        m_largeRoot = Root("large", Vector2.zero, Vector2.one, Vector2.zero);
+        // The large map fills the screen, the small one is 300 square in the top-right corner.
+        m_largeRoot = Root("large", Vector2.zero, Vector2.zero, Vector2.zero);
         m_smallRoot = Root("small", Vector2.one, Vector2.one, new Vector2(300f, 300f));
-        m_largeRoot.transform.SetParent(transform, false);
-        m_smallRoot.transform.SetParent(transform, false);
         m_biomeNameLarge = Label(m_largeRoot);
         m_biomeNameSmall = Label(m_smallRoot);
         foreach (PinType type in Enum.GetValues(typeof(PinType)))
@@ -102,13 +101,14 @@ public class Minimap : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    static GameObject Root(string name, Vector2 anchor, Vector2 anchorMax, Vector2 size)
+    GameObject Root(string name, Vector2 anchorMin, Vector2 pivot, Vector2 size)
     {
         var go = new GameObject(name + "Map", typeof(RectTransform));
+        go.transform.SetParent(transform, false);
         var rect = (RectTransform)go.transform;
-        rect.anchorMin = anchor == Vector2.one ? Vector2.one : Vector2.zero;
-        rect.anchorMax = anchorMax;
-        rect.pivot = anchor == Vector2.one ? Vector2.one : Vector2.zero;
+        rect.anchorMin = anchorMin;
+        rect.anchorMax = Vector2.one;
+        rect.pivot = pivot;
         rect.sizeDelta = size;
         return go;
     }

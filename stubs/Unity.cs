@@ -225,8 +225,6 @@ namespace UnityEngine
         public Rect ScreenRect()
         {
             var outer = parent is RectTransform p ? p.ScreenRect() : new Rect(0, 0, Screen.width, Screen.height);
-            if (parent is not RectTransform && anchorMin == Vector2.zero && anchorMax == Vector2.one && sizeDelta == Vector2.zero)
-                return outer;
             float w = outer.width * (anchorMax.x - anchorMin.x) + sizeDelta.x;
             float h = outer.height * (anchorMax.y - anchorMin.y) + sizeDelta.y;
             float px = outer.x + outer.width * (anchorMin.x + (anchorMax.x - anchorMin.x) * pivot.x) + anchoredPosition.x;
