@@ -34,7 +34,7 @@ namespace BepInEx
         {
             var info = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = new ManualLogSource(info.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), true);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"));
         }
     }
 
@@ -48,7 +48,7 @@ namespace BepInEx
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { Error, Warning, Message, Info, Debug }
+    public enum LogLevel { Error, Warning, Info }
 
     public sealed class ManualLogSource
     {
@@ -138,7 +138,7 @@ namespace BepInEx.Configuration
                 if (Description?.AcceptableValues != null) value = (T)Description.AcceptableValues.Clamp(value);
                 if (Equals(_value, value)) return;
                 _value = value;
-                if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
+                ConfigFile.Save();
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
@@ -155,9 +155,8 @@ namespace BepInEx.Configuration
         readonly Dictionary<(string, string), string> _read = new();
         readonly List<ConfigEntryBase> _entries = new();
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
-        public ConfigFile(string path, bool saveOnInit)
+        public ConfigFile(string path)
         {
             ConfigFilePath = path;
             if (!File.Exists(path)) return;

@@ -28,7 +28,7 @@ namespace Splatform
 
 public class Minimap : MonoBehaviour
 {
-    public enum MapMode { None, Small, Large }
+    public enum MapMode { Small, Large }
     public enum PinType { Icon0 = 0, Icon1 = 1, Icon2 = 2, Icon3 = 3, Icon4 = 6 }
 
     public class PinData

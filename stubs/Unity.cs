@@ -287,8 +287,6 @@ namespace UnityEngine
         readonly Color[] _pixels;
         public int width { get; }
         public int height { get; }
-        /// <summary>How often the pixels were sent to the screen.</summary>
-        public int Applied { get; private set; }
 
         public Texture2D(int width, int height)
         {
@@ -309,7 +307,8 @@ namespace UnityEngine
             return block;
         }
 
-        public void Apply() => Applied++;
+        /// <summary>Sends the pixels to the screen; nothing is drawn here.</summary>
+        public void Apply() { }
     }
 
     public sealed class Sprite : Object { }
