@@ -78,14 +78,15 @@ namespace ResourcePins
                     if (!(pin.Handle is Minimap.PinData pinData)) continue;
 
                     var filtered = PinFilter.Hidden(pin, _current, biomes);
+                    var wasHidden = pinData.m_uiElement != null && !pinData.m_uiElement.gameObject.activeSelf;
 
                     // Only at the transition.
                     if (pinData.m_uiElement != null && pinData.m_uiElement.gameObject.activeSelf == filtered)
                         pinData.m_uiElement.gameObject.SetActive(!filtered);
 
-                    // The name of a hidden pin stays hidden too.
-                    if (filtered && pinData.m_NamePinData?.PinNameGameObject != null)
-                        pinData.m_NamePinData.PinNameGameObject.SetActive(false);
+                    // The name of a hidden pin stays hidden too, and comes back with its pin.
+                    if ((filtered || wasHidden) && pinData.m_NamePinData?.PinNameGameObject != null)
+                        pinData.m_NamePinData.PinNameGameObject.SetActive(!filtered);
                 }
             }
         }
@@ -154,9 +155,10 @@ namespace ResourcePins
 
         internal static void Reset()
         {
-            // Clears the filter without forcing a pin update; the panel and legend are reset
-            // through `FilterPanel.Reset`.
+            // Clears the filter and the item biomes without forcing a pin update; the panel and
+            // legend are reset through `FilterPanel.Reset`.
             _current = "";
+            _biomesSignature = 0;
             FilterPanel.Reset();
         }
 

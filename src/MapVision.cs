@@ -259,7 +259,7 @@ internal static class MapVision
             var world = ScreenToWorldPoint(__instance, screen);
             // A point off the map also blanks the name.
             if (!Pixel(__instance, world, out var x, out var y) ||
-                !Explored(__instance)[y * __instance.m_textureSize + x])
+                !(Explored(__instance)[y * __instance.m_textureSize + x] || ExploredOthers(__instance)[y * __instance.m_textureSize + x]))
                 __instance.m_biomeNameLarge.text = "";
         }
     }

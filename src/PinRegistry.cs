@@ -682,7 +682,7 @@ namespace ResourcePins
             // at T with RespawnMinutes 30 gives T + 30 × 60 × 10,000,000 ticks.
             if (s.Picked && s.ReadyAt > 0) return (s.ReadyAt, false);
             if (s.Picked && s.PickedTime <= 0) return (0, true);
-            if (s.Picked) return (s.PickedTime + (long)(s.RespawnMinutes * 60 * TimeSpan.TicksPerSecond), false);
+            if (s.Picked) return (s.PickedTime + (long)(s.RespawnMinutes * 60.0 * TimeSpan.TicksPerSecond), false);
             return (0, false);
         }
 

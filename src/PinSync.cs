@@ -88,9 +88,9 @@ namespace ResourcePins
                 // read drops the batch silently.
                 if (!SyncWire.TryRead(pkg.GetArray(), ZNet.World.m_uid, out int version, out bool askBack, out SyncBatch batch))
                 {
-                    if (version != RegistryData.CurrentVersion && _mismatched.Add(sender))
+                    if (version != SyncWire.Protocol && _mismatched.Add(sender))
                         Plugin.Log.LogWarning($"Ignored pins from {sender}: it sends ResourcePins protocol {version}, this version "
-                            + $"speaks {RegistryData.CurrentVersion}. Every player and the server need a version on the same protocol.");
+                            + $"speaks {SyncWire.Protocol}. Every player and the server need a version on the same protocol.");
                     return;
                 }
 

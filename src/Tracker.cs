@@ -251,7 +251,7 @@ namespace ResourcePins
         internal static RegistryData Load(string path)
         {
             if (!File.Exists(path))
-                return new RegistryData();
+                return new RegistryData { Version = RegistryData.CurrentVersion };
             try
             {
                 return RegistryJson.Read(File.ReadAllText(path)) ?? new RegistryData();

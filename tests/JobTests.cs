@@ -172,6 +172,7 @@ public class JobTests
             join Persist A
             wait 3
             pins");
+        Assert.Contains("Registry Persist_A.json: 0 pins.", output);
         Assert.Contains("Registry Persist_A.json: 1 pins.", output);
         Assert.Equal(1, Play.Count(output.Split("> pins")[1], "Copper ore"));
 
@@ -228,6 +229,7 @@ public class JobTests
             explored 0 -120 0
             map large
             pointer 0 60
+            pointer 0 120
             pointer 0 -600
             config Map.Vision false
             walk 0 -200
@@ -238,6 +240,7 @@ public class JobTests
         Assert.Contains("round 0 300: 0 walked, 0 seen, 1 unexplored", output);
         Assert.Contains("round 0 -120: 0 walked, 0 seen, 1 unexplored", output);
         Assert.Contains("biome at 0 60: Meadows", output);
+        Assert.Contains("biome at 0 120: Meadows", output);
         Assert.Contains("biome at 0 -600: (blank)", output);
         Assert.Matches(@"round 0 -200: \d\d+ walked, 0 seen, 0 unexplored", output);
     }
@@ -256,6 +259,15 @@ public class JobTests
             legend("key F\npanel\nkey F\npanel\nkey F\npanel\nkey F\npanel\nkey F\npanel\nkey F\npanel\nkey shift+F\npanel"));
         Assert.Equal(new[] { "Pins: Raspberries" }, legend("map small\nkey F\npanel"));
         Play.Run("map large\nclick All");
+        Play.Run(@"biome Swamp 0 0 500
+            join FilterSwamp A
+            spawn Crypt2 10 10
+            spawn rock4_copper -10 10
+            spawn RaspberryBush 10 -10
+            wait 3
+            map large");
+        Assert.Equal("Pins: Swamp", legend("key F\nkey F\nkey F\npanel").Single());
+        Play.Run("click All");
     }
 
     [Fact]
@@ -283,6 +295,7 @@ public class JobTests
         Assert.Contains("legend: Pins: Copper ore", panels[2]);
         Assert.Contains("\"Raspberries\" (10, -10) hidden, name hidden", panels[2]);
         Assert.Contains("\"Copper ore\" (-10, 10) shown", panels[2]);
+        Assert.Contains("\"Raspberries\" (10, -10) shown\n", Play.Run("click All\nwait 1\npins").Replace("\r", ""));
 
         UnityEngine.Screen.height = 200;
         try

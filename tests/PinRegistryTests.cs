@@ -107,8 +107,7 @@ public class PinRegistryTests
         Obs(S("Raspberry", 0, Regrows, picked: true, pickedTime: t0, respawn: 30));
         var pin = reg.Pins[0];
         var m = pin.Members[0];
-        Assert.InRange(m.ReadyAt, ready - 10_000, ready + 10_000); // float maths in PickState loses ~1000 ticks
-        ready = m.ReadyAt;
+        Assert.Equal(ready, m.ReadyAt);
         reg.UpdateChecks(map, ready - 1);
         Assert.True(map.Checked[pin.Handle]);
         Assert.True(pin.AppliedChecked);
