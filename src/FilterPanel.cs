@@ -190,20 +190,20 @@ namespace ResourcePins
                 // Example: the fourth option, i = 3, sits 102 units below the top.
                 row.Rect.anchoredPosition = new Vector2(0f, -i * RowHeight);
 
-                ((TMP_Text)row.Name).text = MapFilter.OptionName(registry, option);
-                ((TMP_Text)row.Count).text = PinFilter.Count(registry.Pins, option, biomes).ToString();
+                row.Name.text = MapFilter.OptionName(registry, option);
+                row.Count.text = PinFilter.Count(registry.Pins, option, biomes).ToString();
                 row.Icon.sprite = Icon(option);
 
                 var header = PinFilter.IsHeader(option);
                 row.FoldButton.gameObject.SetActive(header);
-                ((TMP_Text)row.Fold).text = Collapsed.Contains(option) ? "+" : "-";
+                row.Fold.text = Collapsed.Contains(option) ? "+" : "-";
 
                 // Headers indent past the fold button, children further, others sit at the left;
                 // the name starts RowHeight + 2 after the icon's left edge, so a child's name
                 // begins at 66.
                 var indent = header ? 26f : PinFilter.IsChild(option) ? 30f : 6f;
                 ((RectTransform)row.Icon.transform).anchoredPosition = new Vector2(indent, 0f);
-                ((TMP_Text)row.Name).rectTransform.offsetMin = new Vector2(indent + RowHeight + 2f, 0f);
+                row.Name.rectTransform.offsetMin = new Vector2(indent + RowHeight + 2f, 0f);
             }
 
             _rows = options.Count;
@@ -254,24 +254,24 @@ namespace ResourcePins
             row.FoldButton.transition = Selectable.Transition.None;
             row.FoldButton.onClick.AddListener(() => ToggleFold(row.Key));
             row.Fold = NewText("Text", holderFold.transform, label, TextAlignmentOptions.Center);
-            ((TMP_Text)row.Fold).rectTransform.anchorMin = Vector2.zero;
-            ((TMP_Text)row.Fold).rectTransform.anchorMax = Vector2.one;
-            ((TMP_Text)row.Fold).rectTransform.offsetMin = ((TMP_Text)row.Fold).rectTransform.offsetMax = Vector2.zero;
+            row.Fold.rectTransform.anchorMin = Vector2.zero;
+            row.Fold.rectTransform.anchorMax = Vector2.one;
+            row.Fold.rectTransform.offsetMin = row.Fold.rectTransform.offsetMax = Vector2.zero;
 
             // The name stops 48 units short of the right edge, leaving room for the count;
             // overlong names end in an ellipsis.
             row.Name = NewText("Name", holder.transform, label, TextAlignmentOptions.Left);
-            ((TMP_Text)row.Name).overflowMode = TextOverflowModes.Ellipsis;
-            ((TMP_Text)row.Name).rectTransform.anchorMin = Vector2.zero;
-            ((TMP_Text)row.Name).rectTransform.anchorMax = Vector2.one;
-            ((TMP_Text)row.Name).rectTransform.offsetMax = new Vector2(-48f, 0f);
+            row.Name.overflowMode = TextOverflowModes.Ellipsis;
+            row.Name.rectTransform.anchorMin = Vector2.zero;
+            row.Name.rectTransform.anchorMax = Vector2.one;
+            row.Name.rectTransform.offsetMax = new Vector2(-48f, 0f);
 
             // Right-aligned, so the number ends 8 units from the row's right edge.
             row.Count = NewText("Count", holder.transform, label, TextAlignmentOptions.Right);
-            ((TMP_Text)row.Count).rectTransform.anchorMin = Vector2.zero;
-            ((TMP_Text)row.Count).rectTransform.anchorMax = Vector2.one;
-            ((TMP_Text)row.Count).rectTransform.offsetMin = new Vector2(42f, 0f);
-            ((TMP_Text)row.Count).rectTransform.offsetMax = new Vector2(-8f, 0f);
+            row.Count.rectTransform.anchorMin = Vector2.zero;
+            row.Count.rectTransform.anchorMax = Vector2.one;
+            row.Count.rectTransform.offsetMin = new Vector2(42f, 0f);
+            row.Count.rectTransform.offsetMax = new Vector2(-8f, 0f);
 
             return row;
         }

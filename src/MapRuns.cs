@@ -3,14 +3,8 @@
  * in the index order MapSync uses, y*size+x. MapRuns builds runs from sorted index lists or bit
  * arrays and expands them back into indices, and MapMessage holds one map message's fields.
  */
-using System;
 using System.Collections;
 using System.Collections.Generic;
-using BepInEx.Logging;
-using HarmonyLib;
-using UnityEngine;
-using Splatform;
-using Object = UnityEngine.Object;
 
 namespace ResourcePins;
 

@@ -8,12 +8,9 @@
  * resets when ZNet wakes, a minimap loads or the setting changes.
  */
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace ResourcePins;
 

@@ -9,10 +9,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace ResourcePins;
 

@@ -5,7 +5,6 @@
  * Mute makes the next Show drop its batch.
  */
 using System.Collections.Generic;
-using UnityEngine;
 
 namespace ResourcePins
 {

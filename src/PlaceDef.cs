@@ -1,9 +1,6 @@
 /*
  * Holds a zone location with its place category and interior flag.
  */
-using System.Reflection.Emit;
-using HarmonyLib;
-
 namespace ResourcePins
 {
     internal sealed class PlaceDef

@@ -7,7 +7,6 @@
  * and otherwise names the place after its most weighted creature. The index stays until Reset is
  * called or a different ZNetScene appears.
  */
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

@@ -7,7 +7,6 @@
  * its handler. It only drops ResourceIndex's cache, which the next Get rebuilds, or resets
  * PlaceIndex.
  */
-using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;

@@ -2,7 +2,6 @@
  * Lets other add-ons read the tracked pins: Query turns each registry pin into a
  * ResourceQuery.Entry and hands the filtering, sorting and JSON writing to ResourceQuery.
  */
-using System;
 using System.Linq;
 
 namespace ResourcePins;

@@ -5,10 +5,8 @@
  * Classifier decide whether and how it counts. The table is kept until the scene instance changes
  * or Reset drops it after a settings change.
  */
-using System;
 using System.Collections.Generic;
 using System.Linq;
-using HarmonyLib;
 using UnityEngine;
 
 namespace ResourcePins;
