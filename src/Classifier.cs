@@ -46,8 +46,8 @@ namespace ResourcePins
 
             if (drop != null) return new Resource { Item = drop, Kind = MemberKind.Mined };
 
-            if (p.Root != null && _items.Contains("Sap"))
-                return new Resource { Item = "Sap", Kind = MemberKind.Regrows, Root = p.Root };
+            if (p.Root != null && _items.Contains(SapRoot.Item))
+                return new Resource { Item = SapRoot.Item, Kind = MemberKind.Regrows, Root = p.Root };
 
             if (p.PickItem != null && _items.Contains(p.PickItem))
                 return new Resource

@@ -363,9 +363,9 @@ namespace ResourcePins
         {
             // "All" and the headers: the pin icon; places and categories:
             // the place icon; items: their own icon when they have one.
-            if (key.Length == 0 || key != "@places" && PinFilter.IsHeader(key))
+            if (key.Length == 0 || key != PinFilter.Places && PinFilter.IsHeader(key))
                 return PinSprite(Plugin.PinIcon.Value);
-            if (key == "@places" || PinFilter.GroupName(key) != null && !PinFilter.IsHeader(key))
+            if (key == PinFilter.Places || PinFilter.GroupName(key) != null && !PinFilter.IsHeader(key))
                 return PinSprite(Plugin.PlaceIcon.Value);
 
             // Items look up their prefab in the object database for an icon; any failure falls

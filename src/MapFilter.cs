@@ -174,7 +174,7 @@ namespace ResourcePins
         internal static string OptionName(PinRegistry registry, string option)
         {
             if (option.Length == 0) return Lang.T("All", "Todos");
-            if (option == "@places") return Lang.T("Places", "Lugares");
+            if (option == PinFilter.Places) return Lang.T("Places", "Lugares");
             // A group key: either its biome or one of its categories.
             if (PinFilter.GroupName(option) is { } group)
                 return option == PinFilter.Biome(group) ? BiomeName(group) : CategoryName(group);

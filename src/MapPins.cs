@@ -62,7 +62,7 @@ internal sealed class MapPins : IPinMap
     {
         var position = ToVector(pos);
         foreach (var pin in All(Minimap.instance))
-            if ((int)pin.m_type == type && Utils.DistanceXZ(position, pin.m_pos) < 1f)
+            if ((int)pin.m_type == type && Utils.DistanceXZ(position, pin.m_pos) < PinRegistry.SimilarPinDistance)
                 return true;
         return false;
     }
@@ -74,7 +74,7 @@ internal sealed class MapPins : IPinMap
         // first match or null.
         return All(Minimap.instance).FirstOrDefault(pin =>
             pin.m_ownerID == 0L && (int)pin.m_type == type && pin.m_name == name &&
-            Utils.DistanceXZ(p, pin.m_pos) < 1f);
+            Utils.DistanceXZ(p, pin.m_pos) < PinRegistry.SimilarPinDistance);
     }
 
     public IEnumerable<object> PinsNear(V3 pos, float distance)

@@ -154,16 +154,16 @@ internal static class MapSync
         if (sender == ZDOMan.GetSessionID() || ZNet.World == null || !Plugin.MapSync.Value) return;
         try
         {
-            // A failed read that reports version 1 is dropped silently; only other versions warn.
+            // A failed read that reports this version is dropped silently; only other versions warn.
             // _mismatched also collects size mismatches, so each sender warns once for either
             // reason until ZNet wakes again.
             if (!MapWire.TryRead(pkg.GetArray(), ZNet.World.m_uid, out var version, out var m))
             {
                 // One warning per sender.
-                if (version != 1 && _mismatched.Add(sender))
+                if (version != MapWire.Protocol && _mismatched.Add(sender))
                     Plugin.Log.LogWarning(
                         $"Ignored the map from {sender}: it sends ResourcePins map protocol {version}, " +
-                        $"this version speaks {1}. Every player and the server need a version " +
+                        $"this version speaks {MapWire.Protocol}. Every player and the server need a version " +
                         "on the same protocol.");
                 return;
             }
@@ -300,7 +300,7 @@ internal static class MapSync
         // passes ServerMap.Size itself.
         if (size == 0) size = _minimap != null ? _minimap.m_textureSize : 0;
         var parts = MapWire.WriteParts(ZNet.World.m_uid, kind, askBack, ServerMap.Active, size,
-            walked, seen, 9000);
+            walked, seen, MapWire.PartBytes);
         foreach (var part in parts) PinSync.Enqueue(target, Method, new ZPackage(part));
         if (kind is MapKind.Full or MapKind.Delta)
             PinLog.Sync("map", $"{kind} to {target}: {walked.Count} walked runs, " +

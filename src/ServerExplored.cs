@@ -47,7 +47,7 @@ namespace ResourcePins
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             var temp = path + ".tmp";
             using (var f = File.Create(temp))
-                ExploredMask.Write(f, size, 12f, union);
+                ExploredMask.Write(f, size, ExploredMask.PixelSize, union);
             if (File.Exists(path)) File.Replace(temp, path, null);
             else File.Move(temp, path);
             _written = maps;

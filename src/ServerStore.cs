@@ -42,7 +42,7 @@ namespace ResourcePins
             _path = path;
             _registry = new PinRegistry(Tracker.Load(path), world.m_uid) { Log = PinLog.Event };
             Plugin.Log.LogInfo($"Server store {Path.GetFileName(path)}: {_registry.Pins.Count} pins"
-                + (_registry.Migrated ? $", migrated to format {3}" : "") + ".");
+                + (_registry.Migrated ? $", migrated to format {RegistryData.CurrentVersion}" : "") + ".");
             return _registry;
         }
 

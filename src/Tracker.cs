@@ -46,7 +46,7 @@ namespace ResourcePins
             MapFilter.Reset();
             _registry.Bind(_map, MapPins.All(minimap).Select(p => ((object)p, MapPins.ToV3(p.m_pos), (int)p.m_type)));
             Plugin.Log.LogInfo($"Registry {Path.GetFileName(_path)}: {_registry.Pins.Count} pins"
-                + (_registry.Migrated ? $", migrated to format {3}" : "") + ".");
+                + (_registry.Migrated ? $", migrated to format {RegistryData.CurrentVersion}" : "") + ".");
         }
 
         internal static void OnRemovedByHand(Minimap.PinData pin)
@@ -125,7 +125,7 @@ namespace ResourcePins
             if (full)
                 Notices.Mute();
             _registry.ApplyRemote(_map, batch, (int)Plugin.PinIcon.Value, Plugin.MergeRadius.Value,
-                places != null ? places.Icon : 1);
+                places != null ? places.Icon : PlaceIcons.Default);
             _registry.UpdateChecks(_map, ZNet.instance.GetTime().Ticks);
         }
 
@@ -218,10 +218,10 @@ namespace ResourcePins
 
         /// <summary>An item not indexed in this scan cannot be checked, so it counts as present.</summary>
         private static bool NodeAt(string item, V3 pos)
-            => !_indexed.Contains(item) || _seen.Any(s => s.Item == item && V3.DistanceXZ(s.Pos, pos) < 0.5f);
+            => !_indexed.Contains(item) || _seen.Any(s => s.Item == item && V3.DistanceXZ(s.Pos, pos) < PinRegistry.SameNodeDistance);
 
         private static Func<V3, bool> ChestAt(PlaceIndex places)
-            => places == null ? _ => true : pos => _chests.Any(c => V3.Distance(c.Pos, pos) < 0.5f);
+            => places == null ? _ => true : pos => _chests.Any(c => V3.Distance(c.Pos, pos) < PinRegistry.SameChestDistance);
 
         private static void Flush()
         {
