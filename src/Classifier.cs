@@ -53,7 +53,7 @@ namespace ResourcePins
                 return new Resource
                 {
                     Item = p.PickItem,
-                    Kind = p.RespawnMinutes > 0 ? MemberKind.RespawnsTimed : MemberKind.RespawnsCounted,
+                    Kind = p.RespawnMinutes > 0 ? MemberKind.Regrows : MemberKind.Oneshot,
                     RespawnMinutes = p.RespawnMinutes,
                     DefaultPicked = p.DefaultPicked,
                 };

@@ -13,9 +13,5 @@ namespace ResourcePins
         Oneshot,
         /// <summary>The single member of a place pin.</summary>
         Place,
-        /// <summary>The classifier's name for a pickable with a respawn time.</summary>
-        RespawnsTimed = Regrows,
-        /// <summary>The classifier's name for a pickable without one.</summary>
-        RespawnsCounted = Oneshot,
     }
 }

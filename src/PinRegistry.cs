@@ -610,7 +610,7 @@ namespace ResourcePins
                             Pos = pin.Anchor, Interior = pin.Interior, Radius = pin.Radius });
                     foreach (ChestState c in pin.Chests)
                         if (chests == null || chests.Contains(c))
-                            batch.Chests.Add(new ChestSighting { Pos = c.Pos, Fill = c.Empty ? ChestFill.Empty : ChestFill.Loot });
+                            batch.Chests.Add(new ChestSighting { Pos = c.Pos, Fill = c.Empty ? ChestFill.Empty : ChestFill.Full });
                     continue;
                 }
 

@@ -9,8 +9,6 @@ namespace ResourcePins
         Unknown,
         Empty,
         Full,
-        /// <summary>A chest that still holds loot, as a pin's chest list says it.</summary>
-        Loot = Full,
     }
 
     /// <summary>One resource node seen at one moment.</summary>
