@@ -242,18 +242,18 @@ namespace ResourcePins
             iconRect.sizeDelta = new Vector2(28f, 28f);
 
             // The fold arrow: its own click target, shown on header rows only.
-            var holderFold = new GameObject("Fold", typeof(RectTransform));
-            holderFold.transform.SetParent(holder.transform, false);
-            holderFold.AddComponent<Image>().color = IdleColor;
-            var foldRect = (RectTransform)holderFold.transform;
+            var foldHolder = new GameObject("Fold", typeof(RectTransform));
+            foldHolder.transform.SetParent(holder.transform, false);
+            foldHolder.AddComponent<Image>().color = IdleColor;
+            var foldRect = (RectTransform)foldHolder.transform;
             foldRect.pivot = foldRect.anchorMin = foldRect.anchorMax = new Vector2(0f, 0.5f);
             foldRect.anchoredPosition = Vector2.zero;
             // 24 wide and as tall as the row, at the row's left edge beneath the header indent.
             foldRect.sizeDelta = new Vector2(RowHeight - 10f, RowHeight);
-            row.FoldButton = holderFold.AddComponent<Button>();
+            row.FoldButton = foldHolder.AddComponent<Button>();
             row.FoldButton.transition = Selectable.Transition.None;
             row.FoldButton.onClick.AddListener(() => ToggleFold(row.Key));
-            row.Fold = NewText("Text", holderFold.transform, label, TextAlignmentOptions.Center);
+            row.Fold = NewText("Text", foldHolder.transform, label, TextAlignmentOptions.Center);
             row.Fold.rectTransform.anchorMin = Vector2.zero;
             row.Fold.rectTransform.anchorMax = Vector2.one;
             row.Fold.rectTransform.offsetMin = row.Fold.rectTransform.offsetMax = Vector2.zero;

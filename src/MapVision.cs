@@ -92,14 +92,14 @@ internal static class MapVision
         var source = camera.transform.position;
         // The angle passed on is the camera's field of view widened by its aspect ratio: 60° at
         // 16:9 gives about 91.5°.
-        var verticalFov = 2f * Mathf.Atan(Mathf.Tan(camera.fieldOfView * 0.5f * Mathf.Deg2Rad) * camera.aspect) *
+        var horizontalFov = 2f * Mathf.Atan(Mathf.Tan(camera.fieldOfView * 0.5f * Mathf.Deg2Rad) * camera.aspect) *
                           Mathf.Rad2Deg;
         var waterLevel = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
 
         var size = minimap.m_textureSize;
         _seen.Clear();
         Viewshed.Compute(heights, size, minimap.m_pixelSize, source.x, source.z, source.y,
-            camera.transform.eulerAngles.y, verticalFov, FogRange(), waterLevel, _seen);
+            camera.transform.eulerAngles.y, horizontalFov, FogRange(), waterLevel, _seen);
 
         var explored = Explored(minimap);
         var any = false;

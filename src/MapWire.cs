@@ -25,7 +25,7 @@ namespace ResourcePins
         /// in order; only the first part asks for a reply.</summary>
         public static List<byte[]> WriteParts(long world, MapKind kind, bool askBack, bool fromServer, int size, IList<MapRun> walked, IList<MapRun> seen, int partBytes = PartBytes)
         {
-            var parts = new List<byte[]> { };
+            var parts = new List<byte[]>();
             // w and s are cursors into walked and seen; they carry over from part to part, so runs
             // go out in order across the parts.
             int w = 0, s = 0;

@@ -187,7 +187,7 @@ namespace ResourcePins
         private readonly List<(PinRecord copy, PinRecord kept)> _copies = new List<(PinRecord, PinRecord)>();
 
         // Called once the map is ready.
-        public void Bind(IPinMap map, System.Collections.Generic.IEnumerable<(object handle, V3 pos, int type)> loaded)
+        public void Bind(IPinMap map, IEnumerable<(object handle, V3 pos, int type)> loaded)
         {
             // Each record claims at most one map pin, the first of its type within
             // SimilarPinDistance horizontally, and a claimed pin leaves this list.
@@ -655,8 +655,7 @@ namespace ResourcePins
         // Returns whether anything the pin shows changed.
         private bool ReadPick(Member m, Sighting s)
         {
-            long ready; bool unknown;
-            (ready, unknown) = PickState(s);
+            var (ready, unknown) = PickState(s);
 
             if (_remote)
             {
