@@ -44,8 +44,8 @@ namespace ResourcePins
         static void Set(BitArray bits, List<MapRun> runs)
         {
             foreach (var r in runs)
-            for (int i = Math.Max(0, r.Start), end = Math.Min(r.Start + r.Length, bits.Length); i < end; i++)
-                if (!bits[i]) { bits[i] = true; _dirty = true; }
+                for (int i = Math.Max(0, r.Start), end = Math.Min(r.Start + r.Length, bits.Length); i < end; i++)
+                    if (!bits[i]) { bits[i] = true; _dirty = true; }
         }
 
         /// <summary>Loads on the first call rather than at start: the world's name is not
