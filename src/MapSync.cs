@@ -300,7 +300,7 @@ internal static class MapSync
         // passes ServerMap.Size itself.
         if (size == 0) size = _minimap != null ? _minimap.m_textureSize : 0;
         var parts = MapWire.WriteParts(ZNet.World.m_uid, kind, askBack, ServerMap.Active, size,
-            walked, seen, MapWire.PartBytes);
+            walked, seen);
         foreach (var part in parts) PinSync.Enqueue(target, Method, new ZPackage(part));
         if (kind is MapKind.Full or MapKind.Delta)
             PinLog.Sync("map", $"{kind} to {target}: {walked.Count} walked runs, " +
